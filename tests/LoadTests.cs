@@ -73,7 +73,12 @@ public class LoadTests : HostTest
     {
         string path = Plugin.Instance.Config.ConfigFilePath;
         File.WriteAllText(path, File.ReadAllText(path).Replace("Speed = 14", "Speed = 30"));
-        Thread.Sleep(500);
+        FieldInfo changed = typeof(Plugin).GetField("_changed", BindingFlags.Instance | BindingFlags.NonPublic);
+        for (int waited = 0; waited < 5000 && !(bool)changed.GetValue(Plugin.Instance); waited += 10)
+        {
+            Thread.Sleep(10);
+        }
+        Thread.Sleep(100);
 
         Do("wait 0.25");
         Assert.Equal(14f, Plugin.FlareSpeed.Value);
