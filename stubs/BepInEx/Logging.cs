@@ -6,7 +6,6 @@ namespace BepInEx.Logging;
 public class ManualLogSource(string sourceName)
 {
     public void LogError(object data) => Log("Error", data);
-    public void LogInfo(object data) => Log("Info", data);
 
     private void Log(string level, object data) => Console.Out.WriteLine($"[{level,-7}:{sourceName}] {data}");
 }

@@ -116,7 +116,9 @@ public static class GameWorld
     private static Texture2D Tex(string name, Color32 color)
     {
         Texture2D texture = new(4, 4) { name = name };
-        texture.SetPixels32([color, color, color, color, color, color, color, color, color, color, color, color, color, color, color, color]);
+        Color32[] pixels = new Color32[16];
+        System.Array.Fill(pixels, color);
+        texture.SetPixels32(pixels);
         return texture;
     }
 

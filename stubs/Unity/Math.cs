@@ -60,7 +60,6 @@ public struct Vector2
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
     public static Vector2 operator *(float d, Vector2 a) => a * d;
-    public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
 
     public float magnitude => MathF.Sqrt(x * x + y * y);
     public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => a + (b - a) * Mathf.Clamp01(t);
@@ -156,12 +155,6 @@ public struct Quaternion
 
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        float d = MathF.Min(MathF.Abs(Dot(a, b)), 1f);
-        return d > 0.999999f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
-    }
-
     public Quaternion normalized
     {
         get
@@ -210,8 +203,6 @@ public static class Mathf
     /// <summary>Halves round to even, as in Unity.</summary>
     public static float Round(float f) => MathF.Round(f);
     public static int RoundToInt(float f) => (int)MathF.Round(f);
-    public static int FloorToInt(float f) => (int)MathF.Floor(f);
-    public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
 }
 
@@ -227,16 +218,12 @@ public struct Color
     public static Color green => new(0, 1, 0);
     public static Color blue => new(0, 0, 1);
     public static Color white => new(1, 1, 1);
-    public static Color black => new(0, 0, 0);
     public static Color yellow => new(1, 235f / 255f, 4f / 255f);
-    public static Color clear => new(0, 0, 0, 0);
-    public static Color grey => new(0.5f, 0.5f, 0.5f);
 
     public static bool operator ==(Color l, Color r) =>
         new Vector3(l.r - r.r, l.g - r.g, l.b - r.b).sqrMagnitude + (l.a - r.a) * (l.a - r.a) < 9.99999944E-11f;
 
     public static bool operator !=(Color l, Color r) => !(l == r);
-    public static Color operator *(Color c, float f) => new(c.r * f, c.g * f, c.b * f, c.a * f);
 
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
 
@@ -249,8 +236,6 @@ public struct Color
         S = max > 0f ? d / max : 0f;
         V = max;
     }
-
-    public static Color HSVToRGB(float H, float S, float V) => HSVToRGB(H, S, V, true);
 
     public static Color HSVToRGB(float H, float S, float V, bool hdr)
     {

@@ -325,12 +325,6 @@ public sealed class Transform : Component
         set => _localPosition = value;
     }
 
-    public Quaternion localRotation
-    {
-        get => _localRotation;
-        set => _localRotation = value;
-    }
-
     public Vector3 position
     {
         get => _parent is null ? _localPosition : _parent.position + _parent.rotation * _localPosition;
