@@ -118,13 +118,16 @@ public class Object
                 }
             }
         }
+        // Placed while inactive, so that Awake sees the clone where it ends up.
+        bool active = root.activeSelf;
+        root.activeSelf = false;
         root.transform._parent = null;
         root.transform.SetParent(parent, world && position == null);
         if (position.HasValue)
         {
             root.transform.SetPositionAndRotation(position.Value, rotation.Value);
         }
-        EngineLoop.Wake(root);
+        root.SetActive(active);
         return (T)map[original];
     }
 
