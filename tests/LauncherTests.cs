@@ -30,7 +30,7 @@ public class LauncherTests : HostTest
     }
 
     [Fact]
-    public void Ammo_SilverSpendsOneAShotAndStopsWhenEmpty_GoldSpendsNone()
+    public void Ammo_SilverSpendsOneAShotAndStopsWhenEmpty_GoldSpendsNoneWhileInfinite()
     {
         Do("give 1");
         Fire();
@@ -48,26 +48,23 @@ public class LauncherTests : HostTest
         }
         Assert.Equal(8, Count("instantiate 0_Items/Flare"));
         Assert.Equal(3, Uses(Held));
-    }
 
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void InfiniteAmmo_HoldsForEachGoldVariantWhileItsFamilySettingIsOn(bool on)
-    {
-        (Plugin.GoldInfiniteAmmo.Value, Plugin.JumpGoldInfiniteAmmo.Value, Plugin.GuidedGoldInfiniteAmmo.Value) = (on, on, on);
-
-        Assert.All(new[] { 2, 4, 6 }, variant => Assert.Equal(on, Variants.InfiniteAmmo(variant)));
-        Assert.All(new[] { 0, 1, 3, 5 }, variant => Assert.False(Variants.InfiniteAmmo(variant)));
-    }
-
-    [Fact]
-    public void Ammo_GoldSpendsLikeSilver_WhenInfiniteAmmoIsOff()
-    {
         Plugin.GoldInfiniteAmmo.Value = false;
         Do("give 2");
         Fire();
         Assert.Equal(2, Uses(Held));
+    }
+
+    [Fact]
+    public void InfiniteAmmo_HoldsForEachGoldVariantWhileItsFamilySettingIsOn()
+    {
+        foreach (bool on in new[] { true, false })
+        {
+            (Plugin.GoldInfiniteAmmo.Value, Plugin.JumpGoldInfiniteAmmo.Value, Plugin.GuidedGoldInfiniteAmmo.Value) = (on, on, on);
+
+            Assert.All(new[] { 2, 4, 6 }, variant => Assert.Equal(on, Variants.InfiniteAmmo(variant)));
+            Assert.All(new[] { 0, 1, 3, 5 }, variant => Assert.False(Variants.InfiniteAmmo(variant)));
+        }
     }
 
     [Fact]
