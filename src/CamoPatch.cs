@@ -5,9 +5,9 @@ using UnityEngine;
 namespace DynamiteLauncher;
 
 /// <summary>
-/// Gives a launcher its variant's name and icon, and paints its barrel with its family's camo and a silver variant's trim with the silver atlas, on the
-/// per-renderer copies of its materials, so the game's own Anti-Zooka asset keeps its look. The looks are local: each
-/// client paints its own copy when the item gets its instance data.
+/// Gives a launcher its variant's name and icon, and paints its barrel with its family's camo and a silver variant's
+/// trim with the silver atlas, on the per-renderer copies of its materials, so the game's own Anti-Zooka asset keeps its
+/// look. The looks are local: each client paints its own copy when the item gets its instance data.
 /// </summary>
 [HarmonyPatch(typeof(Item), nameof(Item.SetItemInstanceDataRPC))]
 public static class CamoPatch
