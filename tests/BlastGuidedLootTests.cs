@@ -146,9 +146,14 @@ public class BlastGuidedLootTests : HostTest
         Dictionary<ushort, int> table = Table(pool);
         List<GameObject> spawned = Host.Loot(pool, rolls);
         Assert.Same(table, Table(pool));
-        Dictionary<int, int> counts = spawned.GroupBy(item => Plugin.VariantOf(item.GetComponent<Item>())).ToDictionary(g => g.Key, g => g.Count());
+        return Counts(spawned);
+    }
+
+    /// <summary>How many of each variant (0: any other item) were spawned; they are removed afterwards.</summary>
+    private static Dictionary<int, int> Counts(List<GameObject> spawned)
+    {
         spawned.ForEach(Object.Destroy);
-        return counts;
+        return spawned.GroupBy(item => Plugin.VariantOf(item.GetComponent<Item>())).ToDictionary(g => g.Key, g => g.Count());
     }
 
     [Fact]
@@ -159,11 +164,10 @@ public class BlastGuidedLootTests : HostTest
 
         GameObject gold = spawned.First(item => Plugin.VariantOf(item.GetComponent<Item>()) == 2);
         Assert.Equal(("AntiZooka(Clone)", 1, 3), (gold.name, gold.GetComponent<Item>().GetData<IntItemData>(Plugin.CreatorKey).Value, Uses(gold.GetComponent<Item>())));
-        Dictionary<int, int> counts = spawned.GroupBy(item => Plugin.VariantOf(item.GetComponent<Item>())).ToDictionary(g => g.Key, g => g.Count());
+        Dictionary<int, int> counts = Counts(spawned);
         Assert.InRange(counts[1], 110, 200);
         Assert.InRange(counts[2], 110, 200);
         Assert.False(counts.ContainsKey(3));
-        spawned.ForEach(Object.Destroy);
 
         Loot("EnableMagicalLoot");
         counts = Roll(SpawnPool.Chest);

@@ -58,7 +58,7 @@ namespace Photon.Realtime
         public bool OpRaiseEvent(byte eventCode, object customEventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions)
         {
             string content = customEventContent is Array array ? string.Join(", ", array.Cast<object>()) : $"{customEventContent}";
-            Debug.Log($"[net] t={Time.time:F2} event {eventCode} to {raiseEventOptions.Receivers}: {content}");
+            Photon.Pun.PhotonNetwork.Log($"event {eventCode} to {raiseEventOptions.Receivers}: {content}");
             if (raiseEventOptions.Receivers != ReceiverGroup.Others)
             {
                 Receive(new EventData { Code = eventCode, CustomData = customEventContent, Sender = Photon.Pun.PhotonNetwork.LocalPlayer.ActorNumber });
@@ -71,7 +71,7 @@ namespace Photon.Realtime
         {
             if (photonEvent.Sender != Photon.Pun.PhotonNetwork.LocalPlayer.ActorNumber)
             {
-                Debug.Log($"[net] t={Time.time:F2} event {photonEvent.Code} from actor {photonEvent.Sender}");
+                Photon.Pun.PhotonNetwork.Log($"event {photonEvent.Code} from actor {photonEvent.Sender}");
             }
             EventReceived?.Invoke(photonEvent);
         }
@@ -125,9 +125,12 @@ namespace Photon.Pun
 
         public static void Destroy(GameObject targetGo)
         {
-            Debug.Log($"[net] t={Time.time:F2} destroy {targetGo.name} view {targetGo.GetComponent<PhotonView>()?.ViewID}");
+            Photon.Pun.PhotonNetwork.Log($"destroy {targetGo.name} view {targetGo.GetComponent<PhotonView>()?.ViewID}");
             UnityEngine.Object.Destroy(targetGo);
         }
+
+        /// <summary>Stand-in only: one line for each thing that crosses the network.</summary>
+        internal static void Log(string what) => Debug.Log($"[net] t={Time.time:F2} {what}");
 
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendOptions) =>
             NetworkingClient.OpRaiseEvent(eventCode, eventContent, raiseEventOptions, sendOptions);
@@ -144,7 +147,7 @@ namespace Photon.Pun
             PhotonView view = instance.GetComponent<PhotonView>();
             view.ViewID = _nextViewId++;
             view.Owner = owner;
-            Debug.Log($"[net] t={Time.time:F2} {what} {path} at {position} view {view.ViewID}");
+            Photon.Pun.PhotonNetwork.Log($"{what} {path} at {position} view {view.ViewID}");
             return instance;
         }
     }
@@ -161,7 +164,7 @@ namespace Photon.Pun
         /// <summary>Runs the [PunRPC] method on this object's components when the targets include this client.</summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            Debug.Log($"[net] t={Time.time:F2} RPC {methodName} to {target} on {name} view {ViewID}");
+            Photon.Pun.PhotonNetwork.Log($"RPC {methodName} to {target} on {name} view {ViewID}");
             if (target is RpcTarget.Others or RpcTarget.OthersBuffered || (target == RpcTarget.MasterClient && !PhotonNetwork.IsMasterClient))
             {
                 return;

@@ -35,7 +35,7 @@ public static class EngineLoop
             Time.fixedTime += Time.fixedDeltaTime;
             Time.time = Time.fixedTime;
             Broadcast("FixedUpdate");
-            foreach (Rigidbody body in Live<Rigidbody>().Where(b => !b.isKinematic))
+            foreach (Rigidbody body in Object.FindObjectsOfType<Rigidbody>())
             {
                 body.Simulate(Time.fixedDeltaTime);
             }
@@ -53,8 +53,6 @@ public static class EngineLoop
         }
     }
 
-    internal static IEnumerable<T> Live<T>() => GameObject.All.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
-
     /// <summary>Awakes the components of every object below this one that has become active in the hierarchy.</summary>
     internal static void Wake(GameObject root)
     {
@@ -70,7 +68,7 @@ public static class EngineLoop
 
     private static void Broadcast(string message)
     {
-        foreach (MonoBehaviour behaviour in Live<MonoBehaviour>())
+        foreach (MonoBehaviour behaviour in Object.FindObjectsOfType<MonoBehaviour>())
         {
             if (!behaviour.started && behaviour.isActiveAndEnabled && !behaviour.destroyed)
             {
@@ -78,7 +76,7 @@ public static class EngineLoop
                 Call(behaviour, "Start");
             }
         }
-        foreach (MonoBehaviour behaviour in Live<MonoBehaviour>())
+        foreach (MonoBehaviour behaviour in Object.FindObjectsOfType<MonoBehaviour>())
         {
             if (behaviour.isActiveAndEnabled && !behaviour.destroyed)
             {

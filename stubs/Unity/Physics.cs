@@ -25,7 +25,6 @@ public class Rigidbody : Component
 {
     public float mass = 1f;
     public bool useGravity = true;
-    public bool isKinematic;
     public float linearDamping;
     public Vector3 linearVelocity;
     public Vector3 angularVelocity;
@@ -100,7 +99,7 @@ public static class Physics
         float[] from = [origin.x, origin.y, origin.z];
         float[] along = [direction.x, direction.y, direction.z];
         List<RaycastHit> hits = [];
-        foreach (BoxCollider box in EngineLoop.Live<BoxCollider>())
+        foreach (BoxCollider box in Object.FindObjectsOfType<BoxCollider>())
         {
             if ((layerMask & (1 << box.gameObject.layer)) == 0 || (box.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore))
             {
