@@ -75,8 +75,6 @@ public class Item : MonoBehaviourPunCallbacks
     /// <summary>The time held so far against the item's current charge time.</summary>
     public float castProgress => _castTime / usingTimePrimary;
 
-    public Character holderCharacter { get; private set; }
-
     private void Awake()
     {
         rig = GetComponent<Rigidbody>();
@@ -130,8 +128,7 @@ public class Item : MonoBehaviourPunCallbacks
     [PunRPC]
     public void RequestPickup(PhotonView characterView)
     {
-        holderCharacter = characterView.GetComponent<Character>();
-        holderCharacter.data.currentItem = this;
+        characterView.GetComponent<Character>().data.currentItem = this;
     }
 
     [PunRPC]
