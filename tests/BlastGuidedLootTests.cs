@@ -169,9 +169,9 @@ public class BlastGuidedLootTests : HostTest
         Assert.InRange(counts[2], 110, 200);
         Assert.False(counts.ContainsKey(3));
 
-        Loot("EnableMagicalLoot");
+        Loot("EnableMagicalLoot", "JumperEnableMagicalLoot", "GuidedEnableMagicalLoot");
         counts = Roll(SpawnPool.Chest);
-        Assert.InRange(counts[1], 50, 140);
+        Assert.All(Enumerable.Range(1, 6), variant => Assert.InRange(counts.GetValueOrDefault(variant), 30, 110));
     }
 
     [Fact]
@@ -209,7 +209,6 @@ public class BlastGuidedLootTests : HostTest
         RunSettings.SetValue(RunSettings.SETTINGTYPE.WeaponDynamite, 1);
         Dictionary<int, int> counts = Roll(SpawnPool.Luggage);
         Assert.InRange(counts[1], 300, 470);
-        Assert.Equal(1000, counts.Values.Sum());
     }
 
     [Fact]

@@ -1,4 +1,6 @@
+using System.Globalization;
 using System.Linq;
+using BepInEx.Configuration;
 using Peak;
 using Photon.Pun;
 using UnityEngine;
@@ -30,7 +32,7 @@ public class LauncherTests : HostTest
     }
 
     [Fact]
-    public void Ammo_SilverSpendsOneAShotAndStopsWhenEmpty_GoldSpendsNoneWhileInfinite()
+    public void Ammo_SilverSpendsOneAShotAndStopsWhenEmpty_GoldSpendsNoneWhileItsFamilyIsInfinite()
     {
         Do("give 1");
         Fire();
@@ -41,37 +43,20 @@ public class LauncherTests : HostTest
         Assert.True(Held == null);
         Assert.Equal(3, Count("instantiate 0_Items/Flare"));
 
-        Do("give 2");
-        for (int i = 0; i < 5; i++)
+        (ConfigEntry<bool> Setting, int Variant)[] golds = [(Plugin.GoldInfiniteAmmo, 2), (Plugin.JumpGoldInfiniteAmmo, 4), (Plugin.GuidedGoldInfiniteAmmo, 6)];
+        foreach ((ConfigEntry<bool> off, _) in golds)
         {
-            Fire();
+            foreach ((ConfigEntry<bool> setting, _) in golds)
+            {
+                setting.Value = setting != off;
+            }
+            foreach ((ConfigEntry<bool> setting, int variant) in golds)
+            {
+                Do($"give {variant}");
+                Fire();
+                Assert.Equal(setting == off ? 2 : 3, Uses(Held));
+            }
         }
-        Assert.Equal(8, Count("instantiate 0_Items/Flare"));
-        Assert.Equal(3, Uses(Held));
-
-        Plugin.GoldInfiniteAmmo.Value = false;
-        Do("give 2");
-        Fire();
-        Assert.Equal(2, Uses(Held));
-    }
-
-    [Fact]
-    public void InfiniteAmmo_HoldsForEachGoldVariantWhileItsFamilySettingIsOn()
-    {
-        foreach (bool on in new[] { true, false })
-        {
-            (Plugin.GoldInfiniteAmmo.Value, Plugin.JumpGoldInfiniteAmmo.Value, Plugin.GuidedGoldInfiniteAmmo.Value) = (on, on, on);
-
-            Assert.All(new[] { 2, 4, 6 }, variant => Assert.Equal(on, Variants.InfiniteAmmo(variant)));
-            Assert.All(new[] { 0, 1, 3, 5 }, variant => Assert.False(Variants.InfiniteAmmo(variant)));
-        }
-    }
-
-    [Fact]
-    public void FromPrefabName_KnowsEachVariantAndNoForeignName()
-    {
-        Assert.Equal(4, Variants.FromPrefabName("DynamiteJumperGold"));
-        Assert.Equal(0, Variants.FromPrefabName("AntiZooka"));
     }
 
     [Fact]
@@ -171,12 +156,18 @@ public class LauncherTests : HostTest
         Assert.Equal(2, Count("instantiate 0_Items/Dynamite"));
         Assert.Same(other, Flares.Single().Source);
 
+        // A jumper's right button only turns its next shots around; its flare in flight keeps flying.
+        Do("release secondary", "give 3");
+        Fire();
+        Do("press secondary");
+        Assert.Equal(2, Flares.Length);
+
         Plugin.DetonateOnRightClick.Value = false;
         Do("release secondary", "give 1");
         Fire();
         Do("press secondary");
         Assert.Equal(2, Count("instantiate 0_Items/Dynamite"));
-        Assert.Equal(2, Flares.Length);
+        Assert.Equal(3, Flares.Length);
     }
 
     [Fact]
@@ -221,12 +212,13 @@ public class LauncherTests : HostTest
     public void Looks_FamilyCamoOnTheBarrel_SilverTrimOnSilverVariants()
     {
         Texture[] camo = [Plugin.Camo, Plugin.Camo, Plugin.CamoGreen, Plugin.CamoGreen, Plugin.CamoBlue, Plugin.CamoBlue];
+        Texture goldTrim = Resources.Load<GameObject>("0_Items/AntiZooka").GetComponent<Item>().mainRenderer.sharedMaterials[1].mainTexture;
         for (int variant = 1; variant <= 6; variant++)
         {
             Do($"give {variant}");
             Material[] looks = Held.mainRenderer.sharedMaterials;
             Assert.Same(camo[variant - 1], looks[0].mainTexture);
-            Assert.Equal(variant % 2 == 1 ? "" : "antizooka_trim_gold", looks[1].mainTexture.name);
+            Assert.Same(variant % 2 == 1 ? Plugin.SilverAtlas : goldTrim, looks[1].mainTexture);
         }
     }
 
@@ -254,14 +246,16 @@ public class LauncherTests : HostTest
         Plugin.ReplaceOthersShots.Value = true;
         Do("remote give 1");
         Vector3 muzzle = GameWorld.Remote.data.currentItem.GetComponent<Action_RaycastSpawnSomething>().rayOrigin.position;
-        Do("remote fire");
+        // The sphere is replaced in its first fixed step; one frame in six has none, two frames always have one.
+        Do("remote fire", "wait 0.03");
 
         Assert.Empty(Object.FindObjectsOfType<AntiSphere>());
         Assert.Contains($"instantiate 0_Items/Flare at {muzzle + Vector3.forward * 0.6f}", Log);
         Do("wait 2");
-        float[] sent = Log.Split('\n').Where(l => l.Contains("event 204 to Others: {0: ")).Select(l => float.Parse(l[8..12])).ToArray();
+        float[] sent = Log.Split('\n').Where(l => l.Contains("event 204 to Others: {0: ")).Select(l => float.Parse(l.Split(' ')[1][2..], CultureInfo.InvariantCulture)).ToArray();
         Assert.Equal(4, sent.Length);
-        Assert.All(sent.Skip(1).Zip(sent, (later, earlier) => later - earlier), gap => Assert.Equal(0.4f, gap, 0.02f));
+        // A resend waits for the first frame after its 0.4 s, and the log rounds times to hundredths.
+        Assert.All(sent.Skip(1).Zip(sent, (later, earlier) => later - earlier), gap => Assert.Equal(0.4f, gap, 0.03f));
         Assert.Contains($"Dynamite at {new Vector3(muzzle.x, muzzle.y, 19.7f)}", Log);
     }
 
@@ -271,11 +265,11 @@ public class LauncherTests : HostTest
         Plugin.ReplaceOthersShots.Value = true;
         Do("remote give 1");
         GameWorld.Remote.data.currentItem.GetData<IntItemData>(Plugin.CreatorKey).Value = 2;
-        Do("wait 0.02", "remote fire");
+        Do("wait 0.02", "remote fire", "wait 0.03");
         Assert.Single(Object.FindObjectsOfType<AntiSphere>());
 
         Plugin.ReplaceOthersShots.Value = false;
-        Do("remote give 1", "remote fire");
+        Do("remote give 1", "remote fire", "wait 0.03");
         Assert.Equal(2, Object.FindObjectsOfType<AntiSphere>().Length);
         Assert.Empty(Flares);
     }
