@@ -128,7 +128,7 @@ public static class Host
         }
         else
         {
-            (input.useSecondaryWasPressed, input.useSecondaryIsPressed, input.useSecondaryWasReleased) = (pressed, pressed, !pressed);
+            (input.useSecondaryWasPressed, input.useSecondaryWasReleased) = (pressed, !pressed);
         }
     }
 

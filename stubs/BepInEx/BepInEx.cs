@@ -7,11 +7,13 @@ using BepInEx.Logging;
 namespace BepInEx;
 
 [AttributeUsage(AttributeTargets.Class)]
-public class BepInPlugin(string GUID, string Name, string Version) : Attribute
+public class BepInPlugin : Attribute
 {
-    public string GUID { get; } = GUID;
-    public string Name { get; } = Name;
-    public string Version { get; } = Version;
+    /// <summary>The plug-in states its version, but nothing here reads it.</summary>
+    public BepInPlugin(string GUID, string Name, string Version) => (this.GUID, this.Name) = (GUID, Name);
+
+    public string GUID { get; }
+    public string Name { get; }
 }
 
 public static class Paths

@@ -1,4 +1,5 @@
-// Stand-in for BepInEx's configuration API, written from the plug-in's callers.
+// Stand-in for BepInEx's configuration API, written from the plug-in's callers. The file holds only what is read
+// back: a [section] line, then its "key = value" lines.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -13,15 +14,12 @@ public class ConfigFile
     private Dictionary<(string, string), string> _values;
     private bool _reloading;
 
+    /// <summary>The file is written as entries are bound, so saveOnInit (false from the plug-in base) adds nothing.</summary>
     public ConfigFile(string configPath, bool saveOnInit)
     {
         ConfigFilePath = Path.GetFullPath(configPath);
         Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
         _values = Read();
-        if (saveOnInit)
-        {
-            Save();
-        }
     }
 
     public string ConfigFilePath { get; }
@@ -41,7 +39,7 @@ public class ConfigFile
     }
 
     public void Save() => File.WriteAllLines(ConfigFilePath, _entries.GroupBy(p => p.Key.Item1).OrderBy(g => g.Key, StringComparer.Ordinal)
-        .SelectMany(g => g.OrderBy(p => p.Key.Item2, StringComparer.Ordinal).SelectMany(p => p.Value.Lines(p.Key.Item2))
+        .SelectMany(g => g.OrderBy(p => p.Key.Item2, StringComparer.Ordinal).Select(p => $"{p.Key.Item2} = {p.Value.Text}")
             .Prepend($"[{g.Key}]").Append("")));
 
     // Does not write the file; entries missing from it keep their value.
@@ -92,7 +90,7 @@ public class ConfigFile
 public abstract class ConfigEntryBase
 {
     internal abstract void SetText(string text);
-    internal abstract IEnumerable<string> Lines(string key);
+    internal abstract string Text { get; }
 
     internal static string ToText(object value) =>
         value is bool b ? (b ? "true" : "false") : value is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : $"{value}";
@@ -156,33 +154,21 @@ public class ConfigEntry<T> : ConfigEntryBase
         }
     }
 
-    internal override IEnumerable<string> Lines(string key)
-    {
-        var d = Description.Description;
-        return new[]
-        {
-            "", string.IsNullOrEmpty(d) ? null : "## " + d.Replace("\n", "\n## "), "# Setting type: " + typeof(T).Name,
-            "# Default value: " + ToText(DefaultValue), Description.AcceptableValues?.ToDescriptionString(), $"{key} = {ToText(_value)}",
-        }.Where(l => l != null);
-    }
+    internal override string Text => ToText(_value);
 }
 
 public class ConfigDescription
 {
-    public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
-    {
-        Description = description;
-        AcceptableValues = acceptableValues;
-    }
+    /// <summary>The description is for people reading the file, which the stand-in's file leaves out; the range
+    /// clamps the value.</summary>
+    public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) => AcceptableValues = acceptableValues;
 
-    public string Description { get; }
     public AcceptableValueBase AcceptableValues { get; }
 }
 
 public abstract class AcceptableValueBase
 {
     public abstract object Clamp(object value);
-    public abstract string ToDescriptionString();
 }
 
 public class AcceptableValueRange<T>(T minValue, T maxValue) : AcceptableValueBase where T : IComparable
@@ -192,7 +178,4 @@ public class AcceptableValueRange<T>(T minValue, T maxValue) : AcceptableValueBa
 
     public override object Clamp(object value) =>
         MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-
-    public override string ToDescriptionString() =>
-        $"# Acceptable value range: From {ConfigEntryBase.ToText(MinValue)} to {ConfigEntryBase.ToText(MaxValue)}";
 }

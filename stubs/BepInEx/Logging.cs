@@ -1,11 +1,10 @@
 // Stand-in for BepInEx's logging API, written from the plug-in's callers.
-using System;
+using UnityEngine;
 
 namespace BepInEx.Logging;
 
+/// <summary>Writes through the engine's log, so that the host has one console log.</summary>
 public class ManualLogSource(string sourceName)
 {
-    public void LogError(object data) => Log("Error", data);
-
-    private void Log(string level, object data) => Console.Out.WriteLine($"[{level,-7}:{sourceName}] {data}");
+    public void LogError(object data) => Debug.LogError($"{sourceName}: {data}");
 }

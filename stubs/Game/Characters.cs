@@ -114,7 +114,6 @@ public class CharacterInput
     public bool usePrimaryIsPressed;
     public bool usePrimaryWasReleased;
     public bool useSecondaryWasPressed;
-    public bool useSecondaryIsPressed;
     public bool useSecondaryWasReleased;
 }
 

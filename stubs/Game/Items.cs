@@ -7,7 +7,6 @@ using UnityEngine;
 
 public enum DataEntryKey : byte
 {
-    ItemUses,
     Fuel,
     ItemFuel,
     Color,
@@ -55,7 +54,7 @@ public class ItemInstanceData
     }
 }
 
-public class Item : MonoBehaviourPunCallbacks
+public class Item : MonoBehaviourPun
 {
     public float usingTimePrimary = 1f;
     public Rigidbody rig;
@@ -89,13 +88,11 @@ public class Item : MonoBehaviourPunCallbacks
         }
     }
 
-    public virtual bool CanUsePrimary() => true;
-
     public virtual bool CanUseSecondary() => false;
 
     public void StartUsePrimary()
     {
-        isUsingPrimary = CanUsePrimary();
+        isUsingPrimary = true;
         _castTime = 0f;
     }
 
@@ -156,15 +153,7 @@ public class ItemActionBase : MonoBehaviourPun
 
 public class ItemAction : ItemActionBase
 {
-    public bool OnCastFinished = true;
-
-    private void Start()
-    {
-        if (OnCastFinished)
-        {
-            item.OnPrimaryFinishedCast += RunAction;
-        }
-    }
+    private void Start() => item.OnPrimaryFinishedCast += RunAction;
 }
 
 /// <summary>Counts the uses kept in the item's Fuel data down; the item is used up at zero.</summary>

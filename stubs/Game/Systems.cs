@@ -19,7 +19,6 @@ namespace Zorro.Settings
     public enum OffOnMode
     {
         OFF,
-        ON,
     }
 }
 
@@ -28,7 +27,6 @@ namespace Zorro.ControllerSupport
     public enum InputScheme
     {
         KeyboardMouse,
-        Gamepad,
     }
 
     public static class InputHandler
@@ -70,10 +68,8 @@ public enum Rarity
     Common,
     Uncommon,
     Rare,
-    Epic,
     Legendary,
     Mythic,
-    RidiculouslyRare,
 }
 
 public static class RunSettings
@@ -99,10 +95,8 @@ public class LootData : MonoBehaviour
         [Rarity.Common] = 100,
         [Rarity.Uncommon] = 50,
         [Rarity.Rare] = 30,
-        [Rarity.Epic] = 20,
         [Rarity.Legendary] = 15,
         [Rarity.Mythic] = 5,
-        [Rarity.RidiculouslyRare] = 1,
     };
     private static readonly System.Random Random = new(1);
 
@@ -129,7 +123,7 @@ public class LootData : MonoBehaviour
 
     /// <summary>Picks items by weight from the pool's table, or from the WeaponsCache table when that run setting
     /// is 1.</summary>
-    public static List<GameObject> GetRandomItems(SpawnPool spawnPool, int count, bool canRepeat = false)
+    public static List<GameObject> GetRandomItems(SpawnPool spawnPool, int count)
     {
         if (AllSpawnWeightData == null)
         {
@@ -143,10 +137,7 @@ public class LootData : MonoBehaviour
             int roll = Random.Next(weights.Values.Sum());
             ushort id = weights.Keys.First(key => (roll -= weights[key]) < 0);
             picks.Add(SingletonAsset<ItemDatabase>.Instance.itemLookup[id].gameObject);
-            if (!canRepeat)
-            {
-                weights.Remove(id);
-            }
+            weights.Remove(id);
         }
         return picks;
     }
@@ -157,23 +148,10 @@ public static class LocalizedText
     public static Dictionary<string, List<string>> mainTable = new();
     public static Language CURRENT_LANGUAGE;
 
+    /// <summary>The plug-in's text arrays fix the order; the host picks the others by their index.</summary>
     public enum Language
     {
         English,
-        French,
-        Italian,
-        German,
-        SpanishSpain,
-        SpanishLatam,
-        BRPortuguese,
-        Russian,
-        Ukrainian,
-        SimplifiedChinese,
-        TraditionalChinese,
-        Japanese,
-        Korean,
-        Polish,
-        Turkish,
     }
 
     public static string GetNameIndex(string s) => "NAME_" + s;

@@ -15,11 +15,10 @@ namespace ExitGames.Client.Photon
         public override string ToString() => "{" + string.Join(", ", this.Select(p => $"{p.Key}: {p.Value}")) + "}";
     }
 
+    /// <summary>Nothing is really sent in the stand-in, so there is no delivery to choose: one option serves.</summary>
     public struct SendOptions
     {
-        public static readonly SendOptions SendReliable = new() { Reliability = true };
-
-        public bool Reliability;
+        public static SendOptions SendReliable => default;
     }
 
     public class EventData
@@ -42,8 +41,6 @@ namespace Photon.Realtime
     public enum ReceiverGroup
     {
         Others,
-        All,
-        MasterClient,
     }
 
     public class RaiseEventOptions
@@ -59,20 +56,13 @@ namespace Photon.Realtime
         {
             string content = customEventContent is Array array ? string.Join(", ", array.Cast<object>()) : $"{customEventContent}";
             Photon.Pun.PhotonNetwork.Log($"event {eventCode} to {raiseEventOptions.Receivers}: {content}");
-            if (raiseEventOptions.Receivers != ReceiverGroup.Others)
-            {
-                Receive(new EventData { Code = eventCode, CustomData = customEventContent, Sender = Photon.Pun.PhotonNetwork.LocalPlayer.ActorNumber });
-            }
             return true;
         }
 
-        /// <summary>Stand-in only: an event reaches this client.</summary>
+        /// <summary>Stand-in only: an event from another player reaches this client.</summary>
         public void Receive(EventData photonEvent)
         {
-            if (photonEvent.Sender != Photon.Pun.PhotonNetwork.LocalPlayer.ActorNumber)
-            {
-                Photon.Pun.PhotonNetwork.Log($"event {photonEvent.Code} from actor {photonEvent.Sender}");
-            }
+            Photon.Pun.PhotonNetwork.Log($"event {photonEvent.Code} from actor {photonEvent.Sender}");
             EventReceived?.Invoke(photonEvent);
         }
     }
@@ -88,12 +78,6 @@ namespace Photon.Pun
     public enum RpcTarget
     {
         All,
-        Others,
-        MasterClient,
-        AllBuffered,
-        OthersBuffered,
-        AllViaServer,
-        AllBufferedViaServer,
     }
 
     public static class PhotonNetwork
@@ -161,14 +145,11 @@ namespace Photon.Pun
 
         public bool IsMine => Owner == null ? PhotonNetwork.IsMasterClient : Owner.IsLocal;
 
-        /// <summary>Runs the [PunRPC] method on this object's components when the targets include this client.</summary>
+        /// <summary>Runs the [PunRPC] method on this object's components: every call goes to all, this client
+        /// included.</summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
             Photon.Pun.PhotonNetwork.Log($"RPC {methodName} to {target} on {name} view {ViewID}");
-            if (target is RpcTarget.Others or RpcTarget.OthersBuffered || (target == RpcTarget.MasterClient && !PhotonNetwork.IsMasterClient))
-            {
-                return;
-            }
             foreach (Component component in gameObject.components.ToArray())
             {
                 MethodInfo method = component.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
@@ -183,9 +164,5 @@ namespace Photon.Pun
         private PhotonView _photonView;
 
         public PhotonView photonView => _photonView ??= GetComponent<PhotonView>();
-    }
-
-    public class MonoBehaviourPunCallbacks : MonoBehaviourPun
-    {
     }
 }

@@ -50,9 +50,7 @@ namespace UnityEngine
         [SerializeField] internal MinMaxGradient startColor;
         [SerializeField] internal bool lifetimeEnabled;
         [SerializeField] internal MinMaxGradient lifetimeColor;
-        [SerializeField] internal bool speedEnabled;
         [SerializeField] internal MinMaxGradient speedColor;
-        [SerializeField] internal bool trailsEnabled;
         [SerializeField] internal MinMaxGradient trailLifetimeColor;
         [SerializeField] internal MinMaxGradient trailColor;
 
@@ -75,11 +73,7 @@ namespace UnityEngine
 
         public struct ColorOverLifetimeModule(ParticleSystem system)
         {
-            public bool enabled
-            {
-                get => system.lifetimeEnabled;
-                set => system.lifetimeEnabled = value;
-            }
+            public bool enabled => system.lifetimeEnabled;
 
             public MinMaxGradient color
             {
@@ -90,11 +84,8 @@ namespace UnityEngine
 
         public struct ColorBySpeedModule(ParticleSystem system)
         {
-            public bool enabled
-            {
-                get => system.speedEnabled;
-                set => system.speedEnabled = value;
-            }
+            /// <summary>Off: the game's explosion here does not colour its particles by speed.</summary>
+            public bool enabled => false;
 
             public MinMaxGradient color
             {
@@ -105,11 +96,8 @@ namespace UnityEngine
 
         public struct TrailModule(ParticleSystem system)
         {
-            public bool enabled
-            {
-                get => system.trailsEnabled;
-                set => system.trailsEnabled = value;
-            }
+            /// <summary>Off: the game's explosion here has no trails.</summary>
+            public bool enabled => false;
 
             public MinMaxGradient colorOverLifetime
             {

@@ -157,11 +157,7 @@ public static class EngineLoop
     }
 }
 
-public class YieldInstruction
-{
-}
-
-public sealed class Coroutine : YieldInstruction
+public sealed class Coroutine
 {
     internal MonoBehaviour owner;
     internal IEnumerator routine;
@@ -170,12 +166,12 @@ public sealed class Coroutine : YieldInstruction
     internal bool fixedWait;
 }
 
-public sealed class WaitForSeconds(float seconds) : YieldInstruction
+public sealed class WaitForSeconds(float seconds)
 {
     internal readonly float seconds = seconds;
 }
 
-public sealed class WaitForFixedUpdate : YieldInstruction
+public sealed class WaitForFixedUpdate
 {
 }
 
@@ -189,11 +185,9 @@ public static class Time
 
     public static int frameCount { get; internal set; }
 
-    public static float deltaTime => EngineLoop.FrameTime;
-
     public static float unscaledDeltaTime => EngineLoop.FrameTime;
 
-    public static float fixedDeltaTime { get; set; } = 0.02f;
+    public static float fixedDeltaTime { get; } = 0.02f;
 }
 
 public static class Resources

@@ -10,16 +10,12 @@ public struct Vector3
 
     public Vector3(float x, float y, float z) => (this.x, this.y, this.z) = (x, y, z);
 
-    public Vector3(float x, float y) => (this.x, this.y, z) = (x, y, 0f);
-
     public static Vector3 zero => new(0, 0, 0);
     public static Vector3 one => new(1, 1, 1);
     public static Vector3 up => new(0, 1, 0);
     public static Vector3 down => new(0, -1, 0);
     public static Vector3 forward => new(0, 0, 1);
-    public static Vector3 back => new(0, 0, -1);
     public static Vector3 right => new(1, 0, 0);
-    public static Vector3 left => new(-1, 0, 0);
 
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -27,11 +23,12 @@ public struct Vector3
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator *(float d, Vector3 a) => a * d;
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
-    /// <summary>Approximate (squared distance below 1e-10), as in Unity; Equals stays exact.</summary>
-    public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
+    /// <summary>Approximate (squared distance below 1e-10), so that a point worked out two ways still matches;
+    /// Equals stays exact.</summary>
+    public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
     public override bool Equals(object other) => other is Vector3 v && x.Equals(v.x) && y.Equals(v.y) && z.Equals(v.z);
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
+    public override int GetHashCode() => HashCode.Combine(x, y, z);
 
     public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
     public float sqrMagnitude => x * x + y * y + z * z;
@@ -59,11 +56,8 @@ public struct Vector2
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => a * d;
 
-    public float magnitude => MathF.Sqrt(x * x + y * y);
     public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => a + (b - a) * Mathf.Clamp01(t);
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
 }
 
 public struct Quaternion
@@ -90,16 +84,12 @@ public struct Quaternion
     public static Quaternion Euler(float x, float y, float z) =>
         AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
-    public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
-
     public static Quaternion AngleAxis(float angle, Vector3 axis)
     {
         axis = axis.normalized;
         float h = angle * Mathf.Deg2Rad * 0.5f, s = MathF.Sin(h);
         return axis.sqrMagnitude == 0f ? identity : new(axis.x * s, axis.y * s, axis.z * s, MathF.Cos(h));
     }
-
-    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
     /// <summary>If forward is parallel to upwards: the smallest rotation taking Vector3.forward onto forward.</summary>
     public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
@@ -163,8 +153,6 @@ public struct Quaternion
             return m < Mathf.Epsilon ? identity : new(x / m, y / m, z / m, w / m);
         }
     }
-
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F3}, {1:F3}, {2:F3}, {3:F3})", x, y, z, w);
 }
 
 public static class Mathf
@@ -175,35 +163,24 @@ public static class Mathf
     public const float Epsilon = float.Epsilon;
 
     public static float Sin(float f) => MathF.Sin(f);
-    public static float Cos(float f) => MathF.Cos(f);
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Asin(float f) => MathF.Asin(f);
-    public static float Acos(float f) => MathF.Acos(f);
-    public static float Sqrt(float f) => MathF.Sqrt(f);
-    public static float Abs(float f) => MathF.Abs(f);
-    public static int Abs(int v) => Math.Abs(v);
     public static float Min(float a, float b) => a < b ? a : b;
-    public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
-    public static int Max(int a, int b) => a > b ? a : b;
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-    public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp01(float value) => Clamp(value, 0f, 1f);
-    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
 
+    /// <summary>Eases from one value to the other, slow at both ends, for the camera's flight onto the flare.</summary>
     public static float SmoothStep(float from, float to, float t)
     {
         t = Clamp01(t);
-        t = -2f * t * t * t + 3f * t * t;
-        return to * t + from * (1f - t);
+        return from + (to - from) * t * t * (3f - 2f * t);
     }
 
     public static float Exp(float power) => MathF.Exp(power);
-    public static float Pow(float f, float p) => MathF.Pow(f, p);
     /// <summary>Halves round to even, as in Unity.</summary>
     public static float Round(float f) => MathF.Round(f);
     public static int RoundToInt(float f) => (int)MathF.Round(f);
-    public static float Sign(float f) => f >= 0f ? 1f : -1f;
 }
 
 public struct Color
@@ -215,15 +192,8 @@ public struct Color
     public Color(float r, float g, float b) => (this.r, this.g, this.b, a) = (r, g, b, 1f);
 
     public static Color red => new(1, 0, 0);
-    public static Color green => new(0, 1, 0);
-    public static Color blue => new(0, 0, 1);
     public static Color white => new(1, 1, 1);
-    public static Color yellow => new(1, 235f / 255f, 4f / 255f);
-
-    public static bool operator ==(Color l, Color r) =>
-        new Vector3(l.r - r.r, l.g - r.g, l.b - r.b).sqrMagnitude + (l.a - r.a) * (l.a - r.a) < 9.99999944E-11f;
-
-    public static bool operator !=(Color l, Color r) => !(l == r);
+    public static Color yellow => new(1, 1, 0);
 
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
 
@@ -269,34 +239,16 @@ public struct Color32
 
 public static class ColorUtility
 {
+    /// <summary>Reads the "#RRGGBB" form that the flare's ColorHex setting describes; anything else is not a colour.</summary>
     public static bool TryParseHtmlString(string htmlString, out Color color)
     {
         color = default;
-        htmlString = htmlString?.ToLowerInvariant() switch
-        {
-            "red" => "#FF0000", "cyan" => "#00FFFF", "blue" => "#0000FF", "darkblue" => "#0000A0",
-            "lightblue" => "#ADD8E6", "purple" => "#800080", "yellow" => "#FFFF00", "lime" => "#00FF00",
-            "fuchsia" => "#FF00FF", "white" => "#FFFFFF", "silver" => "#C0C0C0", "grey" => "#808080",
-            "black" => "#000000", "orange" => "#FFA500", "brown" => "#A52A2A", "maroon" => "#800000",
-            "green" => "#008000", "olive" => "#808000", "navy" => "#000080", "teal" => "#008080",
-            "aqua" => "#00FFFF", "magenta" => "#FF00FF", _ => htmlString,
-        };
-        int n = (htmlString?.Length ?? 0) - 1;
-        if ((n != 3 && n != 4 && n != 6 && n != 8) || htmlString[0] != '#')
+        if (htmlString?.Length != 7 || htmlString[0] != '#'
+            || !int.TryParse(htmlString.Substring(1), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out int rgb))
         {
             return false;
         }
-        int w = n <= 4 ? 1 : 2;
-        var ch = new byte[] { 0, 0, 0, 255 };
-        for (int i = 0; i < n / w; i++)
-        {
-            if (!byte.TryParse(htmlString.Substring(1 + i * w, w), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out var v))
-            {
-                return false;
-            }
-            ch[i] = (byte)(w == 1 ? v * 17 : v);
-        }
-        color = new Color32(ch[0], ch[1], ch[2], ch[3]);
+        color = new Color32((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb, 255);
         return true;
     }
 

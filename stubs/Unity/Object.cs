@@ -30,12 +30,6 @@ public class Object
 
     public static bool operator !=(Object a, Object b) => !(a == b);
 
-    public static implicit operator bool(Object o) => o != null;
-
-    public override string ToString() => name;
-
-    public static T Instantiate<T>(T original) where T : Object => Clone(original, null, false, null, null);
-
     public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, null, null);
 
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
@@ -208,13 +202,7 @@ public sealed class GameObject : Object
         All.Add(this);
     }
 
-    public GameObject() : this("New Game Object")
-    {
-    }
-
     public Transform transform { get; }
-
-    public GameObject gameObject => this;
 
     public int layer { get; set; }
 
@@ -316,15 +304,10 @@ public sealed class Transform : Component
     [SerializeField] private Vector3 _localPosition;
     [SerializeField] private Quaternion _localRotation = Quaternion.identity;
 
-    public Transform parent
-    {
-        get => _parent;
-        set => SetParent(value, true);
-    }
+    public Transform parent => _parent;
 
     public Vector3 localPosition
     {
-        get => _localPosition;
         set => _localPosition = value;
     }
 
@@ -341,10 +324,6 @@ public sealed class Transform : Component
     }
 
     public Vector3 forward => rotation * Vector3.forward;
-
-    public Vector3 right => rotation * Vector3.right;
-
-    public Vector3 up => rotation * Vector3.up;
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
     {

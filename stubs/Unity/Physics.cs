@@ -8,7 +8,6 @@ namespace UnityEngine;
 
 public enum ForceMode
 {
-    Force,
     Acceleration,
     Impulse,
     VelocityChange,
@@ -16,9 +15,7 @@ public enum ForceMode
 
 public enum QueryTriggerInteraction
 {
-    UseGlobal,
     Ignore,
-    Collide,
 }
 
 public class Rigidbody : Component
@@ -41,11 +38,10 @@ public class Rigidbody : Component
         set => transform.rotation = value;
     }
 
-    public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+    public void AddForce(Vector3 force, ForceMode mode)
     {
         linearVelocity += mode switch
         {
-            ForceMode.Force => force / mass * Time.fixedDeltaTime,
             ForceMode.Acceleration => force * Time.fixedDeltaTime,
             ForceMode.Impulse => force / mass,
             _ => force,
@@ -65,13 +61,11 @@ public class Rigidbody : Component
 
 public class Collider : Component
 {
-    public bool isTrigger;
 }
 
 /// <summary>Boxes stay axis-aligned in the stand-in: the transform's rotation does not turn them.</summary>
 public class BoxCollider : Collider
 {
-    public Vector3 center;
     public Vector3 size = Vector3.one;
 }
 
@@ -91,7 +85,7 @@ public static class Physics
     public static Vector3 gravity = new(0f, -9.81f, 0f);
 
     /// <summary>Sweeps the sphere against each box grown by the radius; a box that already holds the start gives a
-    /// hit at distance 0, as in Unity.</summary>
+    /// hit at distance 0, as in Unity. The stand-in has no triggers, so queryTriggerInteraction changes nothing.</summary>
     public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask,
         QueryTriggerInteraction queryTriggerInteraction)
     {
@@ -101,11 +95,11 @@ public static class Physics
         List<RaycastHit> hits = [];
         foreach (BoxCollider box in Object.FindObjectsOfType<BoxCollider>())
         {
-            if ((layerMask & (1 << box.gameObject.layer)) == 0 || (box.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore))
+            if ((layerMask & (1 << box.gameObject.layer)) == 0)
             {
                 continue;
             }
-            Vector3 middle = box.transform.position + box.center;
+            Vector3 middle = box.transform.position;
             float[] centre = [middle.x, middle.y, middle.z];
             float[] half = [box.size.x / 2f + radius, box.size.y / 2f + radius, box.size.z / 2f + radius];
             float enter = 0f;

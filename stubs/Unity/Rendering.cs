@@ -10,11 +10,7 @@ namespace UnityEngine.Rendering
     public enum ShaderPropertyType
     {
         Color,
-        Vector,
-        Float,
-        Range,
         Texture,
-        Int,
     }
 }
 
@@ -23,13 +19,11 @@ namespace UnityEngine
     public enum TextureWrapMode
     {
         Repeat,
-        Clamp,
     }
 
     public enum TextureFormat
     {
-        RGBA32 = 4,
-        ARGB32 = 5,
+        RGBA32,
     }
 
     public enum RenderTextureFormat
@@ -39,8 +33,6 @@ namespace UnityEngine
 
     public enum RenderTextureReadWrite
     {
-        Default,
-        Linear,
         sRGB,
     }
 
@@ -71,15 +63,21 @@ namespace UnityEngine
         }
     }
 
-    public class Shader(string name, params (string Name, ShaderPropertyType Type)[] properties) : Object
+    public class Shader : Object
     {
-        public override string name { get; set; } = name;
+        private readonly (string Name, ShaderPropertyType Type)[] _properties;
 
-        public int GetPropertyCount() => properties.Length;
+        public Shader(string name, params (string Name, ShaderPropertyType Type)[] properties)
+        {
+            this.name = name;
+            _properties = properties;
+        }
 
-        public string GetPropertyName(int propertyIndex) => properties[propertyIndex].Name;
+        public int GetPropertyCount() => _properties.Length;
 
-        public ShaderPropertyType GetPropertyType(int propertyIndex) => properties[propertyIndex].Type;
+        public string GetPropertyName(int propertyIndex) => _properties[propertyIndex].Name;
+
+        public ShaderPropertyType GetPropertyType(int propertyIndex) => _properties[propertyIndex].Type;
     }
 
     public class Material : Object
