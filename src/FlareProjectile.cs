@@ -32,7 +32,7 @@ public class FlareProjectile : MonoBehaviour
     /// <summary>Current flight direction; the thrower's camera and mouse steer it through guided flight.</summary>
     public Vector3 Direction { get; set; }
 
-    /// <summary>The launcher that fired this flare.</summary>
+    /// <summary>The launcher that fired this flare; null for a replaced remote shot.</summary>
     public Item Source { get; set; }
 
     /// <summary>A flare's Variant.</summary>

@@ -237,6 +237,7 @@ public class Plugin : BaseUnityPlugin
         };
         _configWatcher.Changed += (_, _) => _changed = true;
         _configWatcher.Created += (_, _) => _changed = true;
+        _configWatcher.Renamed += (_, _) => _changed = true;
     }
 
     private void OnDestroy()

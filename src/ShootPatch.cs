@@ -27,7 +27,8 @@ public static class ShootPatch
     /// <summary>
     /// Spawns the networked flare SpawnOffset ahead of the muzzle and hands it its flight; the flare's own Start does
     /// the rest on the next frame. Only this client's own shot (own) from a jumper whose right button is held leaves
-    /// backwards; a replaced remote shot keeps the direction it is given.
+    /// backwards; a replaced remote shot keeps the direction it is given, and gets no source, so this client neither
+    /// steers it nor detonates it.
     /// </summary>
     public static void Launch(Item source, int variant, Vector3 muzzle, Vector3 direction, bool own)
     {
@@ -39,7 +40,7 @@ public static class ShootPatch
             muzzle + (direction * Plugin.FlareSpawnOffset.Value), FlareProjectile.RotationFor(direction));
         FlareProjectile projectile = flare.AddComponent<FlareProjectile>();
         projectile.Direction = direction;
-        projectile.Source = source;
+        projectile.Source = own ? source : null;
         projectile.Variant = variant;
     }
 }

@@ -257,6 +257,11 @@ public class LauncherTests : HostTest
         // A resend waits for the first frame after its 0.4 s, and the log rounds times to hundredths.
         Assert.All(sent.Skip(1).Zip(sent, (later, earlier) => later - earlier), gap => Assert.Equal(0.4f, gap, 0.03f));
         Assert.Contains($"Dynamite at {new Vector3(muzzle.x, muzzle.y, 19.7f)}", Log);
+
+        // A replaced guided shot flies, but this client neither rides nor steers it.
+        Do("remote give 5", "remote fire", "wait 0.03");
+        Assert.Single(Flares);
+        Assert.False(GuidedCamera.Active);
     }
 
     [Fact]

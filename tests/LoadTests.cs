@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -72,13 +73,17 @@ public class LoadTests : HostTest
     public void ConfigReload_TakesNewValues_ThreeTenthsOfASecondAfterTheLastWrite()
     {
         string path = Plugin.Instance.Config.ConfigFilePath;
-        File.WriteAllText(path, File.ReadAllText(path).Replace("Speed = 14", "Speed = 30"));
         FieldInfo changed = typeof(Plugin).GetField("_changed", BindingFlags.Instance | BindingFlags.NonPublic);
-        for (int waited = 0; waited < 5000 && !(bool)changed.GetValue(Plugin.Instance); waited += 10)
+        void Save(Action write)
         {
-            Thread.Sleep(10);
+            write();
+            for (int waited = 0; waited < 5000 && !(bool)changed.GetValue(Plugin.Instance); waited += 10)
+            {
+                Thread.Sleep(10);
+            }
+            Thread.Sleep(100);
         }
-        Thread.Sleep(100);
+        Save(() => File.WriteAllText(path, File.ReadAllText(path).Replace("Speed = 14", "Speed = 30")));
 
         Do("wait 0.25");
         Assert.Equal(14f, Plugin.FlareSpeed.Value);
@@ -87,5 +92,14 @@ public class LoadTests : HostTest
 
         Assert.Equal(30f, Plugin.FlareSpeed.Value);
         Assert.Equal(30f, Flares.Single().GetComponent<UnityEngine.Rigidbody>().linearVelocity.z, 3);
+
+        // An editor that saves by writing a new file and renaming it over the old one.
+        Save(() =>
+        {
+            File.WriteAllText(path + ".tmp", File.ReadAllText(path).Replace("Camo = true", "Camo = false"));
+            File.Move(path + ".tmp", path, true);
+        });
+        Do("wait 0.35");
+        Assert.False(Plugin.CamoEnabled.Value);
     }
 }
