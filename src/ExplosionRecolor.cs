@@ -128,11 +128,12 @@ internal static class ExplosionRecolor
         // The source may not be CPU-readable, so it is blitted to a temporary render target and
         // read back into a new readable texture.
         RenderTexture render = RenderTexture.GetTemporary(source.width, source.height, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
+        // ReadPixels reads from the active render texture. The previous target is kept before Blit,
+        // which makes its own target the active one, and restored right after, so later rendering
+        // in the frame is not affected.
+        RenderTexture previous = RenderTexture.active;
         Graphics.Blit(source, render);
 
-        // ReadPixels reads from the active render texture. The previous target is restored right
-        // after, so later rendering in the frame is not affected.
-        RenderTexture previous = RenderTexture.active;
         RenderTexture.active = render;
 
         Texture2D readable = new(source.width, source.height, TextureFormat.RGBA32, false);

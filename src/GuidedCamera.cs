@@ -50,6 +50,7 @@ public static class GuidedCamera
         _startRotation = camera.rotation;
         _blend = 0f;
         _smoothedInput = Vector2.zero;
+        RestoreSounds();
         RememberSounds(flare);
 
         // Seeded from the launch direction so the camera continues from it rather than snapping to an angle.
@@ -78,6 +79,7 @@ public static class GuidedCamera
         // Gives control back if the flare is gone or the player has died or passed out.
         if (_flare == null || character == null || character.data.dead || character.data.fullyPassedOut)
         {
+            RestoreSounds();
             _flare = null;
             return;
         }
@@ -107,6 +109,19 @@ public static class GuidedCamera
             if (_sounds[i] != null)
             {
                 _sounds[i].volume = _soundVolumes[i] * FlareSoundFactor;
+            }
+        }
+    }
+
+    /// <summary>Puts the last ridden flare's sounds back at their own volume, for a flare that flies on after the camera
+    /// leaves it.</summary>
+    private static void RestoreSounds()
+    {
+        for (int i = 0; _sounds != null && i < _sounds.Length; i++)
+        {
+            if (_sounds[i] != null)
+            {
+                _sounds[i].volume = _soundVolumes[i];
             }
         }
     }

@@ -56,6 +56,7 @@ public class BlastGuidedLootTests : HostTest
         Assert.Same(textures[^1], textures[^2]);
         Color32 pixel = ((Texture2D)textures[^1]).GetPixels32()[0];
         Assert.Equal((40, 255, 0), (pixel.r, pixel.g, pixel.b));
+        Assert.Null(RenderTexture.active);
         GameObject original = Resources.Load<GameObject>("0_Items/Dynamite").GetComponent<Dynamite>().explosionPrefab;
         Assert.Equal(Color.red, original.GetComponent<ParticleSystem>().main.startColor.color);
         Assert.Equal(255, ((Texture2D)original.GetComponent<Renderer>().sharedMaterials[0].mainTexture).GetPixels32()[0].r);
@@ -130,6 +131,7 @@ public class BlastGuidedLootTests : HostTest
         Do("wait 0.05");
         Assert.False(GuidedCamera.Active);
         Assert.Equal(Me.Eyes, MainCamera.instance.transform.position);
+        Assert.Equal(0.8f, Flares.Single().GetComponent<AudioSource>().volume, 3);
     }
 
     private static Dictionary<ushort, int> Table(SpawnPool pool)

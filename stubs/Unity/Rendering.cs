@@ -183,9 +183,11 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        /// <summary>Copies the source into the target, scaled to the target's size by nearest pixel.</summary>
+        /// <summary>Copies the source into the target, scaled to the target's size by nearest pixel; as in Unity, the
+        /// target becomes the active render texture.</summary>
         public static void Blit(Texture source, RenderTexture dest)
         {
+            RenderTexture.active = dest;
             for (int y = 0; y < dest.height; y++)
             {
                 for (int x = 0; x < dest.width; x++)
