@@ -1,15 +1,14 @@
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using BepInEx;
 using BepInEx.Configuration;
-using DynamiteLauncher;
 using ExitGames.Client.Photon;
 using HarmonyLib;
 using Peak;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
-using UnityEngine.UI;
 using Zorro.Core;
 
 namespace DynamiteLauncher;
@@ -190,22 +189,21 @@ public class Plugin : BaseUnityPlugin
         ReplaceOthersShots = Config.Bind("Launcher", "ReplaceOthersShots", false,
             "Launchers you created: when a player without the mod fires one, replace their anti-gravity sphere with the flare (you must be in the room).");
 
-        FlareSpeed = Config.Bind(FlarePrefabName, "Speed", 14f,
+        FlareSpeed = Config.Bind("Flare", "Speed", 14f,
             new ConfigDescription("Flare flight speed, m/s.", new AcceptableValueRange<float>(1f, 200f)));
-        FlareLifetime = Config.Bind(FlarePrefabName, "LifetimeSeconds", 25f,
+        FlareLifetime = Config.Bind("Flare", "LifetimeSeconds", 25f,
             new ConfigDescription("The flare is deleted after this many seconds without hitting anything.",
                 new AcceptableValueRange<float>(1f, 600f)));
-        FlareRadius = Config.Bind(FlarePrefabName, "CollisionRadius", 0.12f,
+        FlareRadius = Config.Bind("Flare", "CollisionRadius", 0.12f,
             new ConfigDescription("Sphere-cast radius used to detect obstacles.", new AcceptableValueRange<float>(0.01f, 2f)));
-        FlareSpawnOffset = Config.Bind(FlarePrefabName, "SpawnOffset", 0.6f,
+        FlareSpawnOffset = Config.Bind("Flare", "SpawnOffset", 0.6f,
             "Distance in front of the muzzle where the flare appears.");
-        FlareLit = Config.Bind(FlarePrefabName, "Lit", true,
+        FlareLit = Config.Bind("Flare", "Lit", true,
             "Fire a lit, glowing flare. If false, the flare flies unlit.");
-        FlareColorHex = Config.Bind(FlarePrefabName, "ColorHex", "#FF1A1A",
+        FlareColorHex = Config.Bind("Flare", "ColorHex", "#FF1A1A",
             "Flare light color as HTML hex, e.g. #FF1A1A.");
 
-        // The default offset reuses ReloadDelay's 0.3; the two values are otherwise unrelated.
-        ExplosionOffset = Config.Bind("Explosion", "OffsetFromSurface", ReloadDelay,
+        ExplosionOffset = Config.Bind("Explosion", "OffsetFromSurface", 0.3f,
             "How far from the hit surface (along its normal) the dynamite explodes.");
         DynamiteDestroyDelay = Config.Bind("Explosion", "DynamiteDestroyDelaySeconds", 0.2f,
             "Time before the exploded dynamite object is removed.");
@@ -405,8 +403,8 @@ public class Plugin : BaseUnityPlugin
         item.UIData.icon = Variants.Icon(variant);
         // Names and descriptions are written straight into the localisation table under the
         // variant's text key, replacing any earlier entry.
-        LocalizedText.mainTable[LocalizedText.GetNameIndex(textKey)] = new System.Collections.Generic.List<string>(names);
-        LocalizedText.mainTable[LocalizedText.GetDescriptionIndex(textKey)] = new System.Collections.Generic.List<string>(descriptions);
+        LocalizedText.mainTable[LocalizedText.GetNameIndex(textKey)] = new List<string>(names);
+        LocalizedText.mainTable[LocalizedText.GetDescriptionIndex(textKey)] = new List<string>(descriptions);
         database.AddRuntimeEntry(item);
         // The lookup entry is written explicitly so the item resolves by the new ID.
         database.itemLookup[id] = item;
@@ -445,7 +443,7 @@ public static class RemoteShotPatch
         public float Time;
     }
 
-    private static readonly System.Collections.Generic.Dictionary<Character, Snapshot> Held = new();
+    private static readonly Dictionary<Character, Snapshot> Held = new();
     private const byte DestroyEventCode = 204;
     private const int DestroyResends = 4;
     private const float DestroyResendDelay = 0.4f;
@@ -540,7 +538,7 @@ public static class RemoteShotPatch
     }
 
     // Asks the other clients to remove the object, resending the request a few times.
-    private static System.Collections.IEnumerator SendDestroyRepeatedly(int viewId)
+    private static IEnumerator SendDestroyRepeatedly(int viewId)
     {
         // Key 0 of the event payload carries the view ID; whatever handles DestroyEventCode must
         // read the same key.
