@@ -25,7 +25,7 @@ internal static class ExplosionRecolor
     /// 4,194,304 pixels, for example 2048 by 2048. Larger textures are returned unchanged rather
     /// than read back.
     /// </summary>
-    const int MaxTexturePixels = 1024 * 1024 * 4;
+    private const int MaxTexturePixels = 1024 * 1024 * 4;
 
     internal static void Apply(GameObject effect)
     {

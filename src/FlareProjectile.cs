@@ -35,7 +35,7 @@ public class FlareProjectile : MonoBehaviour
     /// <summary>The launcher that fired this flare; null for a replaced remote shot.</summary>
     public Item Source { get; set; }
 
-    /// <summary>A flare's Variant.</summary>
+    /// <summary>The firing launcher's variant: it picks the detonation and whether the flare is guided.</summary>
     public int Variant { get; set; }
 
     private void Start()
@@ -87,7 +87,7 @@ public class FlareProjectile : MonoBehaviour
         // Sweeping instead of trigger-testing keeps a fast flare from passing through a thin collider between ticks.
         float distance = (Plugin.FlareSpeed.Value * Time.fixedDeltaTime) + CastMargin;
 
-        RaycastHit[] hits = Physics.SphereCastAll(rig.position, Plugin.FlareRadius.Value, Direction, distance, (int)HelperFunctions.AllPhysical, QueryTriggerInteraction.Ignore);
+        RaycastHit[] hits = Physics.SphereCastAll(rig.position, Plugin.FlareRadius.Value, Direction, distance, HelperFunctions.AllPhysical, QueryTriggerInteraction.Ignore);
 
         bool found = false;
         float nearest = float.MaxValue;
@@ -111,7 +111,7 @@ public class FlareProjectile : MonoBehaviour
             }
 
             // A sweep that already overlaps a collider at its start reports a distance of zero.
-            bool strikesSender = hit.distance <= 0f;
+            bool overlapsAtStart = hit.distance <= 0f;
 
             if (hit.distance < nearest)
             {
@@ -119,7 +119,7 @@ public class FlareProjectile : MonoBehaviour
                 nearest = hit.distance;
 
                 // A hit already overlapping at the start of the sweep has no usable point, so the flare's own position is used.
-                point = strikesSender ? rig.position : hit.point + (hit.normal * Plugin.ExplosionOffset.Value);
+                point = overlapsAtStart ? rig.position : hit.point + (hit.normal * Plugin.ExplosionOffset.Value);
             }
         }
 
@@ -171,7 +171,7 @@ public class FlareProjectile : MonoBehaviour
         }
         else
         {
-            ((MonoBehaviour)Plugin.Instance).StartCoroutine(Plugin.Instance.ExplodeDynamite(point));
+            Plugin.Instance.StartCoroutine(Plugin.Instance.ExplodeDynamite(point));
         }
     }
 

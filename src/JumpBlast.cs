@@ -89,7 +89,7 @@ public static class JumpBlast
         if (_effectPrefab == null)
         {
             // The game's own dynamite explosion.
-            _effectPrefab = Resources.Load<GameObject>("0_Items/Dynamite").GetComponent<Dynamite>().explosionPrefab;
+            _effectPrefab = Resources.Load<GameObject>(Plugin.ItemsFolder + Plugin.DynamitePrefabName).GetComponent<Dynamite>().explosionPrefab;
         }
 
         // Instantiating under an inactive parent keeps the effect's Awake and OnEnable, and so its
@@ -106,11 +106,11 @@ public static class JumpBlast
             Object.DestroyImmediate(aoe);
         }
 
-        ExplosionEffect effects = effect.GetComponentInChildren<ExplosionEffect>(true);
+        ExplosionEffect explosion = effect.GetComponentInChildren<ExplosionEffect>(true);
 
-        if (effects != null && effects.explosionOrb != null)
+        if (explosion != null && explosion.explosionOrb != null)
         {
-            effects.explosionOrb = GreenOrb(effects.explosionOrb);
+            explosion.explosionOrb = GreenOrb(explosion.explosionOrb);
         }
 
         ExplosionRecolor.Apply(effect);
@@ -169,11 +169,11 @@ public static class JumpBlast
 
         // The impulse is spread evenly over PushDuration as acceleration, which makes the force
         // independent of mass and of how many ticks it lasts.
-        Vector3 acceleration = direction.normalized * Plugin.JumpForce.Value * factor / PushDuration;
+        Vector3 acceleration = direction.normalized * Plugin.JumpLaunchSpeed.Value * factor / PushDuration;
 
         self.refs.movement.CapFallDamage(0f, FallDamageCapTime);
 
-        ((MonoBehaviour)Plugin.Instance).StartCoroutine(PushOverTime(self, acceleration));
+        Plugin.Instance.StartCoroutine(PushOverTime(self, acceleration));
     }
 
     /// <summary>Accelerates every body part evenly over the push's duration.</summary>
@@ -226,7 +226,7 @@ public static class JumpBlast
 
             // Force scales with average part mass, but unlike PushSelf it has no falloff with
             // distance.
-            Vector3 force = (away.normalized + (Vector3.up * Plugin.JumpUpwardBias.Value)).normalized * Plugin.JumpForce.Value * mass;
+            Vector3 force = (away.normalized + (Vector3.up * Plugin.JumpUpwardBias.Value)).normalized * Plugin.JumpLaunchSpeed.Value * mass;
 
             who.photonView.RPC("RPCA_AddForceAtPosition", RpcTarget.All, new object[]
             {

@@ -29,9 +29,9 @@ internal static class LauncherLootPoolPatch
             Plugin.GuidedSilverPrefab == null || Plugin.GuidedGoldPrefab == null)
             return;
 
-        // Maps item ID to Rarity stored as int. Families add to one map, so if two prefabs share
+        // Maps item ID to Rarity. Families add to one map, so if two prefabs share
         // an ID, the later family's rarity wins.
-        var additions = new Dictionary<ushort, int>();
+        var additions = new Dictionary<ushort, Rarity>();
         AddFamily(__0, Plugin.EnableMagicalLoot.Value, Plugin.EnableRareChestLoot.Value, Plugin.ChestLootRarity.Value,
             Plugin.SilverPrefab, Plugin.GoldPrefab, additions);
         AddFamily(__0, Plugin.JumperEnableMagicalLoot.Value, Plugin.JumperEnableRareChestLoot.Value,
@@ -54,7 +54,7 @@ internal static class LauncherLootPoolPatch
         var next = new Dictionary<ushort, int>(original);
         // A rarity missing from RarityWeights falls back to the Rare weight instead of throwing.
         foreach (var addition in additions)
-            next[addition.Key] = LootData.RarityWeights.TryGetValue((Rarity)addition.Value, out var weight) ? weight : LootData.RarityWeights[Rarity.Rare];
+            next[addition.Key] = LootData.RarityWeights.TryGetValue(addition.Value, out var weight) ? weight : LootData.RarityWeights[Rarity.Rare];
         // Set only after every lookup has succeeded, so the Finalizer restores a table only when
         // one was actually replaced.
         __state = (pool, original);
@@ -66,7 +66,7 @@ internal static class LauncherLootPoolPatch
     /// Magical pools always use Mythic. The listed container pools use the configured chest rarity.
     /// </summary>
     private static void AddFamily(SpawnPool pool, bool magicalEnabled, bool chestEnabled, Rarity chestRarity,
-        UnityEngine.GameObject silver, UnityEngine.GameObject gold, Dictionary<ushort, int> additions)
+        UnityEngine.GameObject silver, UnityEngine.GameObject gold, Dictionary<ushort, Rarity> additions)
     {
         Rarity rarity;
         switch (pool)
@@ -93,8 +93,8 @@ internal static class LauncherLootPoolPatch
                 return;
         }
         // Silver and gold always share one rarity within a pool.
-        additions[silver.GetComponent<Item>().itemID] = (int)rarity;
-        additions[gold.GetComponent<Item>().itemID] = (int)rarity;
+        additions[silver.GetComponent<Item>().itemID] = rarity;
+        additions[gold.GetComponent<Item>().itemID] = rarity;
     }
 
     /// <summary>
@@ -138,7 +138,7 @@ internal static class LauncherLootSpawnPatch
         if (__state == 0) return;
         // The base prefab is what actually gets network-instantiated. Variant identity is applied
         // afterwards on the master.
-        __0 = "AntiZooka";
+        __0 = Plugin.SourcePrefabName;
     }
 
     private static void Postfix(UnityEngine.GameObject __result, int __state)

@@ -71,7 +71,7 @@ public class Plugin : BaseUnityPlugin
     public static ConfigEntry<int> GuidedTurnSmoothing { get; private set; } = null!;
     public static ConfigEntry<int> JumpSilverAmmo { get; private set; } = null!;
     public static ConfigEntry<bool> JumpGoldInfiniteAmmo { get; private set; } = null!;
-    public static ConfigEntry<float> JumpForce { get; private set; } = null!;
+    public static ConfigEntry<float> JumpLaunchSpeed { get; private set; } = null!;
     public static ConfigEntry<float> JumpBlastRange { get; private set; } = null!;
     public static ConfigEntry<float> JumpUpwardBias { get; private set; } = null!;
     private const float ReloadDelay = 0.3f;
@@ -166,7 +166,7 @@ public class Plugin : BaseUnityPlugin
                 new AcceptableValueRange<int>(1, 999)));
         JumpGoldInfiniteAmmo = Config.Bind("Jumper", "GoldInfiniteAmmo", true,
             "If false, the gold Dynamite Jumper spends ammo like the silver one.");
-        JumpForce = Config.Bind("Jumper", "LaunchSpeed", 120f,
+        JumpLaunchSpeed = Config.Bind("Jumper", "LaunchSpeed", 120f,
             new ConfigDescription("Speed in m/s the blast gives at point-blank range; it fades with distance.",
                 new AcceptableValueRange<float>(0f, 300f)));
         JumpBlastRange = Config.Bind("Jumper", "BlastRange", 6f,
